@@ -59,9 +59,9 @@ namespace Auto_Update_Time_Online_WinService
                 this.CanHandleSessionChangeEvent = true;
                 this._elService.Source = _IDService;
                 this._elService.Log = _IDServiceLog;
-                // Runs a check before the service starts, so an exception here escapes the
-                // constructor and stops the service from starting.
-                this.Action_Check();
+                // Runs a first check before the service starts, through the tick's handling, so a
+                // failure here is logged as an error and the service still starts.
+                this.TimeTick_Tick(this, EventArgs.Empty);
 
             }
 
@@ -143,7 +143,7 @@ namespace Auto_Update_Time_Online_WinService
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             // The HTTP Date header has whole-second precision, so the clock can only be set to
             // within about one second.
-            using (WebResponse response = WebRequest.Create("https://www.microsoft.com").GetResponse())
+            using (WebResponse response = WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["TimeServerUrl"]).GetResponse())
                 dateTime = DateTime.ParseExact(response.Headers["date"], "ddd, dd MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, System.Globalization.DateTimeStyles.AssumeUniversal);
             return dateTime;
         }
