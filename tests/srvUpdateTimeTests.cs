@@ -15,44 +15,44 @@ namespace Auto_Update_Time_Online_WinService.Tests
     public class srvUpdateTimeTests
     {
         static readonly string Url = ConfigurationManager.AppSettings["TimeServerUrl"];
-        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs"));
-        const string Date = "Tue, 01 Mar 2022 08:30:00 GMT";
+        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory + "/";
+        static readonly string Stubs = Path.GetFullPath(Bin + "../../../../stubs");
         static readonly string Expected = new DateTime(2022, 3, 1, 8, 30, 0, DateTimeKind.Utc).ToLocalTime().ToString("MM-dd-yyyy HH:mm:ss");
         static readonly Type Service = Assembly.Load("Auto_Update_Time_Online_WinService").GetType("Auto_Update_Time_Online_WinService.srvUpdateTime");
-        readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        const BindingFlags Member = BindingFlags.Instance | BindingFlags.NonPublic;
+        readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName + "/";
 
         static HttpListener Serve()
         {
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(Url);
             listener.Start();
-            Task.Run(() => { while (true) { HttpListenerContext c = listener.GetContext(); c.Response.Headers["Date"] = Date; c.Response.Close(); } });
+            Task.Run(() => { while (true) { HttpListenerContext c = listener.GetContext(); c.Response.Headers["Date"] = "Tue, 01 Mar 2022 08:30:00 GMT"; c.Response.Close(); } });
             return listener;
         }
 
-        static object Call(object service, string name, params object[] args) => Service.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
+        static object Call(object service, string name, params object[] args) => Service.GetMethod(name, Member).Invoke(service, args);
 
-        static System.Timers.Timer Timer(object service) => (System.Timers.Timer)Service.GetField("_timeTick", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service);
+        static System.Timers.Timer Timer(object service) => (System.Timers.Timer)Service.GetField("_timeTick", Member).GetValue(service);
 
-        string[] Clock() => File.Exists(Path.Combine(this._dir, "clock")) ? File.ReadAllLines(Path.Combine(this._dir, "clock")) : new string[0];
+        string[] Clock() => File.Exists(this._dir + "clock") ? File.ReadAllLines(this._dir + "clock") : new string[0];
 
         [Fact]
         public void Start_SetsClockFromTimeServer_AndStopsOnSigterm()
         {
-            File.Copy(Path.Combine(Bin, "Auto_Update_Time_Online_WinService.exe"), Path.Combine(this._dir, "srv.exe"));
-            File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(this._dir, "srv.exe.config"));
-            ProcessStartInfo info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + this._dir + "/lock " + this._dir + "/srv.exe") { UseShellExecute = false };
+            File.Copy(Bin + "Auto_Update_Time_Online_WinService.exe", this._dir + "srv.exe");
+            File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, this._dir + "srv.exe.config");
+            ProcessStartInfo info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + this._dir + "lock " + this._dir + "srv.exe") { UseShellExecute = false };
             info.EnvironmentVariables["PATH"] = Stubs + ":" + info.EnvironmentVariables["PATH"];
-            info.EnvironmentVariables["CLOCK_FILE"] = Path.Combine(this._dir, "clock");
+            info.EnvironmentVariables["CLOCK_FILE"] = this._dir + "clock";
             info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + this._dir;
             using (Serve())
             using (Process p = Process.Start(info))
             {
                 for (int i = 0; i < 300 && this.Clock().Length == 0; i++) Thread.Sleep(100);
-                Assert.Equal(new[] { Expected }, this.Clock());
                 Process.Start("kill", "-TERM " + p.Id).WaitForExit();
                 Assert.True(p.WaitForExit(20000));
+                Assert.Equal(new[] { Expected }, this.Clock());
             }
         }
 
@@ -60,30 +60,27 @@ namespace Auto_Update_Time_Online_WinService.Tests
         public void Tick_SetsClockAgain_LogsFailureAsError_GoesOn_AndSkipsWhileBusy()
         {
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-            Environment.SetEnvironmentVariable("CLOCK_FILE", Path.Combine(this._dir, "clock"));
+            Environment.SetEnvironmentVariable("CLOCK_FILE", this._dir + "clock");
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + this._dir);
             EventLog log = new EventLog("Auto_Update_Time_Online_WinServiceLog");
             Func<string[]> errors = () => log.Entries.Cast<EventLogEntry>().Where(x => x.EntryType == EventLogEntryType.Error).Select(x => x.Message).ToArray();
             string failure = Assert.Throws<WebException>(() => WebRequest.Create(Url).GetResponse()).Message;
 
-            // Créé sans source de temps : le service démarre et journalise l'erreur.
+            // Créé sans source de temps : le service est créé et journalise l'erreur.
             object service = Activator.CreateInstance(Service);
             object[] elapsed = { Timer(service), EventArgs.Empty };
             Assert.Equal(new[] { failure }, errors());
-
             using (Serve())
                 Call(service, "TimeTick_Tick", elapsed);
             Assert.Equal(new[] { Expected }, this.Clock());
-
             Call(service, "TimeTick_Tick", elapsed);
             Assert.Equal(new[] { failure, failure }, errors());
-
             using (Serve())
             {
                 Call(service, "TimeTick_Tick", elapsed);
                 Assert.Equal(new[] { Expected, Expected }, this.Clock());
                 // Un tick pendant une vérification en cours est sauté.
-                Service.GetField("isBusing", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(service, true);
+                Service.GetField("isBusing", Member).SetValue(service, true);
                 Call(service, "TimeTick_Tick", elapsed);
                 Assert.Equal(new[] { Expected, Expected }, this.Clock());
             }
