@@ -22,6 +22,14 @@ namespace Auto_Update_Time_Online_WinService.Tests
         const BindingFlags Member = BindingFlags.Instance | BindingFlags.NonPublic;
         readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName + "/";
 
+        // Chaque test a son horloge et son journal ; le service lancé par mono-service en hérite.
+        public srvUpdateTimeTests()
+        {
+            Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("CLOCK_FILE", this._dir + "clock");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + this._dir);
+        }
+
         static HttpListener Serve()
         {
             HttpListener listener = new HttpListener();
@@ -43,9 +51,6 @@ namespace Auto_Update_Time_Online_WinService.Tests
             File.Copy(Bin + "Auto_Update_Time_Online_WinService.exe", this._dir + "srv.exe");
             File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, this._dir + "srv.exe.config");
             ProcessStartInfo info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + this._dir + "lock " + this._dir + "srv.exe") { UseShellExecute = false };
-            info.EnvironmentVariables["PATH"] = Stubs + ":" + info.EnvironmentVariables["PATH"];
-            info.EnvironmentVariables["CLOCK_FILE"] = this._dir + "clock";
-            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + this._dir;
             using (Serve())
             using (Process p = Process.Start(info))
             {
@@ -59,9 +64,6 @@ namespace Auto_Update_Time_Online_WinService.Tests
         [Fact]
         public void Tick_SetsClockAgain_LogsFailureAsError_GoesOn_AndSkipsWhileBusy()
         {
-            Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-            Environment.SetEnvironmentVariable("CLOCK_FILE", this._dir + "clock");
-            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + this._dir);
             EventLog log = new EventLog("Auto_Update_Time_Online_WinServiceLog");
             Func<string[]> errors = () => log.Entries.Cast<EventLogEntry>().Where(x => x.EntryType == EventLogEntryType.Error).Select(x => x.Message).ToArray();
             string failure = Assert.Throws<WebException>(() => WebRequest.Create(Url).GetResponse()).Message;
@@ -89,7 +91,6 @@ namespace Auto_Update_Time_Online_WinService.Tests
         [Fact]
         public void OnStart_ArmsFiveMinuteTimer_OnStopDisablesIt()
         {
-            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + this._dir);
             object service = Activator.CreateInstance(Service);
             Call(service, "OnStart", new object[] { null });
             Assert.True(Timer(service).Enabled && Timer(service).Interval == 300000);
