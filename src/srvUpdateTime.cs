@@ -120,13 +120,13 @@ namespace Auto_Update_Time_Online_WinService
             DateTime nistTime = GetNistTime();
             TimeSpan elapsed_time = (DateTime.Now - nistTime);
             double min = elapsed_time.TotalMinutes;
-            // Any nonzero difference, even a fraction of a second, triggers a reset, since the
-            // check is simply inequality with zero.
-            if(min>0 || min < 0)
+            // The Date header is whole seconds, so a difference under one second (1/60 min) is
+            // no drift and the clock is left alone.
+            if(Math.Abs(min) >= 1.0 / 60)
             {
-                // The cmd DATE and TIME commands take local time; the parsed header time is
-                // converted to local by AssumeUniversal, so the command sets local time.
-                String dtStrCommand = String.Format("DATE {0:MM-dd-yyyy} & TIME {1:HH:mm:ss}", nistTime, nistTime);
+                // The cmd DATE and TIME commands take local time in the machine's short date form;
+                // the parsed header time is converted to local by AssumeUniversal.
+                String dtStrCommand = String.Format("DATE {0:d} & TIME {1:HH:mm:ss}", nistTime, nistTime);
                 this.UpdateTime(dtStrCommand);
             }
         }
@@ -165,6 +165,7 @@ namespace Auto_Update_Time_Online_WinService
             p.StandardInput.Flush();
             p.StandardInput.Close();
             p.WaitForExit();
+            p.Dispose();
             
         }
 

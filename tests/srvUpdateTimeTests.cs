@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -17,7 +18,7 @@ namespace Auto_Update_Time_Online_WinService.Tests
         static readonly string Url = ConfigurationManager.AppSettings["TimeServerUrl"];
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory + "/";
         static readonly string Stubs = Path.GetFullPath(Bin + "../../../../stubs");
-        static readonly string Expected = new DateTime(2022, 3, 1, 8, 30, 0, DateTimeKind.Utc).ToLocalTime().ToString("MM-dd-yyyy HH:mm:ss");
+        static readonly string Expected = string.Format("{0:d} {0:HH:mm:ss}", new DateTime(2022, 3, 1, 8, 30, 0, DateTimeKind.Utc).ToLocalTime());
         static readonly Type Service = Assembly.Load("Auto_Update_Time_Online_WinService").GetType("Auto_Update_Time_Online_WinService.srvUpdateTime");
         const BindingFlags Member = BindingFlags.Instance | BindingFlags.NonPublic;
         readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName + "/";
@@ -81,10 +82,13 @@ namespace Auto_Update_Time_Online_WinService.Tests
             {
                 Call(service, "TimeTick_Tick", elapsed);
                 Assert.Equal(new[] { Expected, Expected }, this.Clock());
+                // Sur une machine au format jour/mois, DATE reçoit le jour d'abord.
+                Task.Run(() => { CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("fr-FR"); Call(service, "TimeTick_Tick", elapsed); }).Wait();
+                Assert.StartsWith("01/03/2022 ", this.Clock().Last());
                 // Un tick pendant une vérification en cours est sauté.
                 Service.GetField("isBusing", Member).SetValue(service, true);
                 Call(service, "TimeTick_Tick", elapsed);
-                Assert.Equal(new[] { Expected, Expected }, this.Clock());
+                Assert.Equal(3, this.Clock().Length);
             }
         }
 
