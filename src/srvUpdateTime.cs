@@ -137,15 +137,13 @@ namespace Auto_Update_Time_Online_WinService
 
         private DateTime GetNistTime()
         {
-            DateTime dateTime;
             // OR-ing keeps the protocols already enabled while adding TLS 1.2 for the HTTPS
             // request.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             // The HTTP Date header has whole-second precision, so the clock can only be set to
             // within about one second.
             using (WebResponse response = WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["TimeServerUrl"]).GetResponse())
-                dateTime = DateTime.ParseExact(response.Headers["date"], "ddd, dd MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, System.Globalization.DateTimeStyles.AssumeUniversal);
-            return dateTime;
+                return DateTime.ParseExact(response.Headers["date"], "ddd, dd MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, System.Globalization.DateTimeStyles.AssumeUniversal);
         }
 
 
